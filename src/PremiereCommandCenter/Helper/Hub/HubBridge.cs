@@ -199,7 +199,7 @@ internal sealed class HubBridge
             {
                 // Ids are 64-bit; a missing or non-integer value is refused before any server
                 // call.
-                if (!p.TryGetProperty("id", out var idEl) || !idEl.TryGetInt64(out var id))
+                if (!p.TryGetProperty("id", out var idEl) || idEl.ValueKind != JsonValueKind.Number || !idEl.TryGetInt64(out var id))
                     throw new HubException("Which computer?");
                 await HubAccount.ReleaseAsync(id);
                 return new { signedIn = HubAccount.SignedIn, me = await HubAccount.MeAsync() };

@@ -451,8 +451,8 @@ internal sealed class ServerLicenses : ILicenseProvider
         var total = response.Content.Headers.ContentLength ?? release.Size;
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using (var input = await response.Content.ReadAsStreamAsync(cancel))
-        await using (var output = File.Create(file))
+        using (var input = await response.Content.ReadAsStreamAsync(cancel))
+        using (var output = File.Create(file))
         {
             var buffer = new byte[81920];
             long done = 0;
