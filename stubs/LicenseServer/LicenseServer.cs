@@ -79,7 +79,7 @@ public sealed class StandInServer : IDisposable
             ("GET", "/api/v1/plugin/latest") => PluginLatest(request.QueryString["channel"] == "beta"),
             ("GET", "/hub/latest.json") => HubLatest(),
             ("GET", "/api/v1/changelog") => File.Exists(Path.Combine(_data, "changelog.json"))
-                ? (200, (object)File.ReadAllBytes(Path.Combine(_data, "changelog.json"))) : (404, Error("No changelog.")),
+                ? (200, JsonNode.Parse(File.ReadAllText(Path.Combine(_data, "changelog.json")))!) : (404, Error("No changelog.")),
             ("GET", _) when path.StartsWith("/hub/") => HubFile(path.Substring("/hub/".Length)),
             ("POST", "/api/v1/error-report") => ErrorReport(body!),
             ("POST" or "GET", _) when path.StartsWith("/api/v1/account/") =>
@@ -88,7 +88,7 @@ public sealed class StandInServer : IDisposable
         };
         var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes(((JsonNode)reply).ToJsonString());
         context.Response.StatusCode = status;
-        context.Response.ContentType = reply is byte[] && !path.EndsWith("changelog") ? "application/octet-stream" : "application/json";
+        context.Response.ContentType = reply is byte[] ? "application/octet-stream" : "application/json";
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
         context.Response.Close();
@@ -166,7 +166,6 @@ public sealed class StandInServer : IDisposable
         switch (action)
         {
             case "code":
-                if (email.Length == 0) return (400, Error("Enter your email address."));
                 var code = RandomNumber(1_000_000).ToString("D6");
                 _codes[email] = code;
                 _console.WriteLine($"Sign-in code for {email}: {code}");
