@@ -44,9 +44,20 @@ public class HubBridgeTests
     [Fact]
     public async Task A_second_long_call_is_refused_while_one_runs()
     {
-        var first = Call("activateLicense", new { key = "ABCD-EFGH-1234" });
-        Assert.Equal("Wait for the current operation to finish.", await Refusal("install"));
-        Assert.Equal("This license key isn't valid.", (await Assert.ThrowsAsync<HubException>(() => first)).Message);
+        // A listener that never answers holds the first call open until the test lets it go.
+        Stand.Stop();
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Stand.Port);
+        silent.Start();
+        try
+        {
+            var first = Call("activateLicense", new { key = "ABCD-EFGH-1234" });
+            var second = await Refusal("install");
+            silent.Stop();
+            Assert.StartsWith("Can't reach the FastBar license server.", (await Assert.ThrowsAsync<HubException>(() => first)).Message);
+            Assert.Equal("Wait for the current operation to finish.", second);
+        }
+        finally { silent.Stop(); Stand.Run(); }
+        Assert.StartsWith("FastBar needs a license.", await Refusal("install"));
     }
 
     [Fact]
