@@ -70,6 +70,13 @@ public class HubBridgeTests
     }
 
     [Fact]
+    public async Task Open_logs_hands_the_log_folder_to_Explorer()
+    {
+        Assert.Null(await Call("openFolder", new { which = "logs" }));
+        Assert.True(Directory.Exists(PremiereCommandCenter.Helper.Logging.Log.Folder));
+    }
+
+    [Fact]
     public async Task The_switches_show_in_the_state()
     {
         try

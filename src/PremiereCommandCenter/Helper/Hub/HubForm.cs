@@ -22,6 +22,7 @@ internal sealed class HubForm : Form
     private readonly CheckBox _keepSettings = new() { Text = "Keep my settings", Checked = true, AutoSize = true };
     private readonly Button _updateHub = new() { Text = "Update Hub", AutoSize = true, Visible = false };
     private readonly LinkLabel _download = new() { Text = "Download page", AutoSize = true, Visible = false };
+    private string? _downloadUrl;
     private readonly CheckBox _beta = new() { Text = "Beta builds", AutoSize = true };
     private readonly CheckBox _autoUpdate = new() { Text = "Update FastBar automatically", AutoSize = true };
     private readonly CheckBox _errorReports = new() { Text = "Send error reports", AutoSize = true };
@@ -61,7 +62,7 @@ internal sealed class HubForm : Form
         _install.Click += async (_, _) => await Call("install");
         _uninstall.Click += async (_, _) => await Call("uninstall", new { keepSettings = _keepSettings.Checked });
         _updateHub.Click += async (_, _) => await Call("updateHub");
-        _download.LinkClicked += async (_, _) => await Call("openUrl", new { url = "https://download.vendor.example" });
+        _download.LinkClicked += async (_, _) => await Call("openUrl", new { url = _downloadUrl });
         // Click, not CheckedChanged: showing the state sets the boxes without sending them back.
         _beta.Click += async (_, _) => await Call("setBeta", new { on = _beta.Checked });
         _autoUpdate.Click += async (_, _) => await Call("setAutoUpdate", new { product = "fastbar", on = _autoUpdate.Checked });
@@ -163,6 +164,7 @@ internal sealed class HubForm : Form
             : $"IxreVik Hub {r["version"]} is current.";
         _updateHub.Visible = update && canInstall;
         _download.Visible = update && !canInstall;
+        _downloadUrl = (string?)r["url"];
     }
 
     private async Task ChangelogAsync()
