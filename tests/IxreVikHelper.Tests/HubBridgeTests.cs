@@ -35,6 +35,32 @@ public class HubBridgeTests
     }
 
     [Fact]
+    public async Task A_state_request_during_the_release_lookup_gets_its_answer()
+    {
+        // A listener answered by hand holds the lookup open while a second request comes in.
+        Stand.Stop();
+        var held = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Stand.Port);
+        held.Start();
+        try
+        {
+            var first = Call("setBeta", new { on = false });    // expires the cached release
+            using var lookup = await held.AcceptTcpClientAsync();
+            var second = Call("state");
+            // Without waiting on the lookup, the second request would be done by now; with it, this
+            // only gives it the time.
+            await Task.WhenAny(second, Task.Delay(500));
+            var request = new StreamReader(lookup.GetStream());
+            while (await request.ReadLineAsync() is { Length: > 0 }) { }
+            var reply = System.Text.Encoding.ASCII.GetBytes(
+                "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 19\r\nConnection: close\r\n\r\n{\"version\":\"7.7.7\"}");
+            await lookup.GetStream().WriteAsync(reply, 0, reply.Length);
+            Assert.Equal("7.7.7", (string?)(await first)!["plugin"]!["featured"]);
+            Assert.Equal("7.7.7", (string?)(await second)!["plugin"]!["featured"]);
+        }
+        finally { held.Stop(); Stand.Run(); }
+    }
+
+    [Fact]
     public async Task Install_is_refused_without_a_licence_and_installs_nothing()
     {
         Assert.Equal("FastBar needs a license. Activate it in IxreVik Hub › Licenses first.", await Refusal("install"));

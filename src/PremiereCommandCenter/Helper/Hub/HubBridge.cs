@@ -25,20 +25,26 @@ internal sealed class HubBridge
     /// state often, and one download per release beats a call each time.</summary>
     private static PremiereCommandCenter.Helper.Licenses.ServerLicenses.PluginRelease? _latestPlugin;
     private static DateTime _latestPluginAt = DateTime.MinValue;
+    private static readonly object _latestPluginLock = new();
     private static PremiereCommandCenter.Helper.Licenses.ServerLicenses.PluginRelease? LatestPlugin()
     {
-        // Within ten minutes the cached value is returned, even null, so a failed lookup isn't
-        // retried on every state request.
-        if (DateTime.UtcNow - _latestPluginAt < TimeSpan.FromMinutes(10)) return _latestPlugin;
-        // Stamped before the call, so a slow or failing request still waits the full ten minutes
-        // before trying again.
-        _latestPluginAt = DateTime.UtcNow;
-        // Blocks the calling thread; State runs on the thread pool via Task.Run, so the window
-        // isn't held.
-        var fresh = Task.Run(() => ServerLicenses.LatestPluginAsync()).GetAwaiter().GetResult();
-        // A failed lookup keeps the last known release rather than dropping to "no release".
-        if (fresh is not null || _latestPlugin is null) _latestPlugin = fresh;
-        return _latestPlugin;
+        // State runs on pool threads: one lookup at a time, so a request that comes in during it
+        // waits for its answer instead of reading the stamp without the release.
+        lock (_latestPluginLock)
+        {
+            // Within ten minutes the cached value is returned, even null, so a failed lookup isn't
+            // retried on every state request.
+            if (DateTime.UtcNow - _latestPluginAt < TimeSpan.FromMinutes(10)) return _latestPlugin;
+            // Stamped before the call, so a slow or failing request still waits the full ten minutes
+            // before trying again.
+            _latestPluginAt = DateTime.UtcNow;
+            // Blocks the calling thread; State runs on the thread pool via Task.Run, so the window
+            // isn't held.
+            var fresh = Task.Run(() => ServerLicenses.LatestPluginAsync()).GetAwaiter().GetResult();
+            // A failed lookup keeps the last known release rather than dropping to "no release".
+            if (fresh is not null || _latestPlugin is null) _latestPlugin = fresh;
+            return _latestPlugin;
+        }
     }
 
     public HubBridge(Action<string, object?> emit, Action closeHub)
