@@ -51,11 +51,11 @@ public static class PremiereInstall
         // usually repeat.
         foreach (var root in roots.Where(r => r?.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var pp = Path.Combine(root!, "Adobe");
-            if (!Directory.Exists(pp)) continue;
+            var adobe = Path.Combine(root!, "Adobe");
+            if (!Directory.Exists(adobe)) continue;
             try
             {
-                foreach (var dir in Directory.EnumerateDirectories(pp, "Adobe Premiere Pro*")
+                foreach (var dir in Directory.EnumerateDirectories(adobe, "Adobe Premiere Pro*")
                              .OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase))
                 {
                     // Only folders with a Premiere exe at the top level count, which skips

@@ -110,8 +110,8 @@ public sealed class HelperSettings
         if (!Directory.Exists(root)) yield break;
         // Two levels are walked, each profile folder then each plugin folder, because neither name
         // is fixed.
-        foreach (var empd in Directory.EnumerateDirectories(root))
-            foreach (var plugin in Directory.EnumerateDirectories(empd))
+        foreach (var profile in Directory.EnumerateDirectories(root))
+            foreach (var plugin in Directory.EnumerateDirectories(profile))
             {
                 var data = Path.Combine(plugin, "com.fastbar.premiere", "PluginData");
                 if (Directory.Exists(data)) yield return data;
