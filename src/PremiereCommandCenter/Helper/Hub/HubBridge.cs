@@ -23,10 +23,10 @@ internal sealed class HubBridge
 
     /// <summary>The latest plugin release, memoised for ten minutes — the Hub asks for its
     /// state often, and one download per release beats a call each time.</summary>
-    private static PremiereCommandCenter.Helper.Licenses.ServerLicenses.PluginRelease? _latestPlugin;
+    private static ServerLicenses.PluginRelease? _latestPlugin;
     private static DateTime _latestPluginAt = DateTime.MinValue;
     private static readonly object _latestPluginLock = new();
-    private static PremiereCommandCenter.Helper.Licenses.ServerLicenses.PluginRelease? LatestPlugin()
+    private static ServerLicenses.PluginRelease? LatestPlugin()
     {
         // State runs on pool threads: one lookup at a time, so a request that comes in during it
         // waits for its answer instead of reading the stamp without the release.
@@ -230,7 +230,7 @@ internal sealed class HubBridge
         }
     }
 
-    // ---- State for the account panel ----
+    // ---- State for the page ----
 
     private static object State()
     {
