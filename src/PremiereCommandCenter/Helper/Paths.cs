@@ -34,8 +34,7 @@ public static class Paths
     {
         // OldFastHub comes first, so its files win over OldFastBar's because Carry never
         // overwrites.
-        var oldDirs = new[] { OldFastHub, OldFastBar };
-        foreach (var from in oldDirs)
+        foreach (var from in new[] { OldFastHub, OldFastBar })
         {
             Carry(Path.Combine(from, "licenses.json"), Path.Combine(Hub, "licenses.json"));
             Carry(Path.Combine(from, "license-server.json"), Path.Combine(Hub, "license-server.json"));

@@ -139,18 +139,17 @@ internal static class Program
             Log.Error("IxreVik Hub update failed", ex);
             rc = 1;
             if (andPlugin)
-                return InstallPluginInBackground(andPlugin && quietPlugin);
-            System.Windows.Forms.MessageBox.Show(
+                return InstallPluginInBackground(quietPlugin);
+            MessageBox.Show(
                 $"IxreVik Hub couldn't update to {Installer.Version}.\n\n" +
                 $"{ex.Message}\n\nClose IxreVik Hub, then download and run the installer " +
                 $"from https://download.vendor.example.\n\nLog: {Log.FilePath}",
-                "IxreVik Hub update", System.Windows.Forms.MessageBoxButtons.OK,
-                System.Windows.Forms.MessageBoxIcon.Warning);
+                "IxreVik Hub update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         // The old Hub is reopened even after a failure, so the user is not left without it.
         Log.Info(rc == 0 ? "IxreVik Hub updated to " + Installer.Version : "IxreVik Hub update failed; opening the old Hub");
         if (andPlugin)
-            return InstallPluginInBackground(andPlugin && quietPlugin);
+            return InstallPluginInBackground(quietPlugin);
         try
         {
             HubProgram.Launch();
